@@ -29,9 +29,10 @@ namespace MacroRecorder
             Grid.SetRow(questionLabel, 0);
             grid.Children.Add(questionLabel);
             
-            // Answer is still null here because the constructor runs before any caller can set it,
-            // so the box always starts empty.
+            // Callers set Answer after the constructor, so the box is filled from it again when the
+            // window loads.
             _textBox = new TextBox { Text = Answer, Margin = new Thickness(10, 5, 10, 10) };
+            Loaded += (s, e) => _textBox.Text = Answer;
             Grid.SetRow(_textBox, 1);
             grid.Children.Add(_textBox);
             
