@@ -38,10 +38,12 @@ public class Macro : INotifyPropertyChanged
 
     /// <summary>
     /// Время одного прохода действий с учетом скорости воспроизведения
+    /// (скорость 0 и ниже считается нормальной, 100%, как при воспроизведении)
     /// </summary>
     public void CalculateExecutionTime()
     {
-        ExecutionTime = TimeSpan.FromMilliseconds(Actions.Sum(a => (double)a.WaitTime) * 100 / PlaybackSpeed);
+        double speed = PlaybackSpeed > 0 ? PlaybackSpeed : 100;
+        ExecutionTime = TimeSpan.FromMilliseconds(Actions.Sum(a => (double)a.WaitTime) * 100 / speed);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

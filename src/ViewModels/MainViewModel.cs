@@ -42,9 +42,9 @@ public class MainViewModel : INotifyPropertyChanged
     {
         get
         {
-            // Hidden when not playing and for a single run, since the counter would always read 1
-            // of 1.
-            if (!IsPlaying || TotalRepeatCount <= 1)
+            // Hidden when not playing, when idle (0) and for a single run, since the counter would
+            // always read 1 of 1. Looped playback (-1) is shown.
+            if (!IsPlaying || TotalRepeatCount == 0 || TotalRepeatCount == 1)
             {
                 return string.Empty;
             }

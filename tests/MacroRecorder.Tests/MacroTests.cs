@@ -62,5 +62,10 @@ public class MacroTests
 
         Assert.Equal(TimeSpan.FromMilliseconds(200), macro.ExecutionTime);
         Assert.Contains(nameof(Macro.ExecutionTime), changed);
+
+        // Скорость 0 из сохраненного файла считается нормальной (100%)
+        macro.PlaybackSpeed = 0;
+        macro.CalculateExecutionTime();
+        Assert.Equal(TimeSpan.FromMilliseconds(500), macro.ExecutionTime);
     }
 }
