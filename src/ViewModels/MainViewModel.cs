@@ -918,6 +918,9 @@ public class MainViewModel : INotifyPropertyChanged
                 {
                     // Устанавливаем новое имя
                     SelectedMacro.Name = newName;
+                    // Снимок текущего макроса получает то же имя, иначе автосохранение вернет старое
+                    if (_originalMacro != null && SelectedMacro == CurrentMacro)
+                        _originalMacro.Name = newName;
                     
                     // Сохраняем все макросы
                     SaveMacrosToFile();
@@ -1423,11 +1426,12 @@ public class MainViewModel : INotifyPropertyChanged
             // Добавляем в список макросов с именем "Новая запись_ДАТА"
             SavedMacros.Add(newMacro);
             
+            // Устанавливаем новый макрос как выбранный. Это делается до смены CurrentMacro, чтобы
+            // автосохранение в SelectMacro записало несохраненные правки в прежний макрос.
+            SelectedMacro = newMacro;
+            
             // Делаем его текущим макросом
             CurrentMacro = newMacro;
-            
-            // Устанавливаем новый макрос как выбранный
-            SelectedMacro = newMacro;
             
             // Очищаем действия
             CurrentActions.Clear();
@@ -1722,9 +1726,10 @@ public class MainViewModel : INotifyPropertyChanged
                     // Добавляем в коллекцию
                     SavedMacros.Add(copy);
                     
-                    // Делаем копию текущим макросом
-                    CurrentMacro = copy;
+                    // Делаем копию текущим макросом. SelectedMacro задается первым, чтобы
+                    // автосохранение в SelectMacro относилось к исходному макросу, а не к копии.
                     SelectedMacro = copy;
+                    CurrentMacro = copy;
                     
                     // Сохраняем все макросы
                     SaveMacrosToFile();
@@ -1858,7 +1863,9 @@ public class MainViewModel : INotifyPropertyChanged
                 }
                 else
                 {
-                    // Обновляем выбранный макрос
+                    // Обновляем выбранный макрос и имя в снимке, ведь диалог мог его изменить
+                    if (_originalMacro != null && SelectedMacro == CurrentMacro)
+                        _originalMacro.Name = SelectedMacro.Name;
                     SelectedMacro.CalculateExecutionTime();
                     
                     // Обновляем UI
