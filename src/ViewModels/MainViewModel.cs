@@ -606,7 +606,7 @@ public class MainViewModel : INotifyPropertyChanged
                     // Небольшая задержка после инициализации окна
                     var delayTimer = new DispatcherTimer
                     {
-                        Interval = TimeSpan.FromMilliseconds(1000) // Увеличиваем задержку
+                        Interval = TimeSpan.FromMilliseconds(1000)
                     };
                     // The timer stops itself on its first tick, so RegisterHotkeysWhenReady runs
                     // only once.
@@ -623,7 +623,7 @@ public class MainViewModel : INotifyPropertyChanged
             // Дополнительная задержка для полной инициализации окна
             var timer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(1000) // Увеличиваем задержку
+                Interval = TimeSpan.FromMilliseconds(1000)
             };
             // The timer stops itself on its first tick, so registration happens once.
             timer.Tick += (sender, args) => 
@@ -1580,7 +1580,6 @@ public class MainViewModel : INotifyPropertyChanged
             {
                 try
                 {
-                    // Перемещаем вызов в try-блок, чтобы перехватить возможные исключения
                     _macroRecorder.PlayMacro(playbackMacro, _playbackCancellation.Token);
                 }
                 catch (Exception ex)
